@@ -20,7 +20,7 @@ public abstract class GameTest : IDisposable
 	protected void Scene(string name) { Assert.True(host.Until(() => host.scene == name), host.Look()); }
 	protected void See(string text) { Assert.True(host.Until(() => host.Look().Contains(text)), host.Look()); }
 	protected void Tap(string name) { Assert.True(host.Until(() => host.Tap(name).StartsWith("tapped")), host.Look()); }
-	protected void Type(string name, string text) { Assert.StartsWith("typed", host.Type(name, text)); }
+	protected void Type(string name, string text) { Assert.True(host.Until(() => host.Type(name, text).StartsWith("typed")), host.Look()); }
 
 	/// <summary>Plays a new game as a guest, up to the intro.</summary>
 	protected void NewGuest()
