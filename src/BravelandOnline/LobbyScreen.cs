@@ -294,6 +294,9 @@ namespace BravelandOnline
 		/// </summary>
 		void OnLogoutTap(PPButtonBase obj)
         {
+			if (_isProcessing == true)
+				return;
+
             if (Player.current.cache.registerType == 0)
 				PromptPopup.Create(string.Format(RalteNex.Localization.GetMessage("LobbyScreen.LostGuestProgress"), Player.current.level), 1f, 1f).onResult = (p) =>
 				{
