@@ -73,7 +73,7 @@ public class ClansPopupChat : Popup
 
 	private bool _canStartRaidbossBattle;
 	private bool _canConnectRaidbossBattle;
-	private bool _canAskResoruces;
+	private bool _canAskResources;
 
 	private bool _isLoaded;
 
@@ -124,7 +124,7 @@ public class ClansPopupChat : Popup
 		
 		chatButton.Tap = OnChatTap;
 		closeButton.Tap = CloseHandler;
-		resourcesButton.Tap = OnResoucesTap;
+		resourcesButton.Tap = OnResourcesTap;
 		duelsButton.Tap = OnDuelTap;
 		raidbossButton.Tap = OnRaidbossTap;
 
@@ -166,7 +166,7 @@ public class ClansPopupChat : Popup
 		raidbossCooldownIcon.opacity = 0f;
 
 		_canStartRaidbossBattle = true;
-		_canAskResoruces = true;
+		_canAskResources = true;
 		_canConnectRaidbossBattle = true;
 
 		StartCoroutine(LoadMessagesCoroutine());
@@ -295,10 +295,10 @@ public class ClansPopupChat : Popup
 		// at 30 waits 30 s. A slot of 0 means it has not been filled yet, so there is no wait.
 		if (_messagesPeriod > 0f && s_messageTimestamps[s_messageTimestamps.Length - 1] > 0f)
 		{
-			float timeLeft = Time.realtimeSinceStartup - s_messageTimestamps[s_messageTimestamps.Length - 1];
-			if (timeLeft < _messagesPeriod)
+			float timePassed = Time.realtimeSinceStartup - s_messageTimestamps[s_messageTimestamps.Length - 1];
+			if (timePassed < _messagesPeriod)
 			{
-				yield return new WaitForSeconds(_messagesPeriod - timeLeft);
+				yield return new WaitForSeconds(_messagesPeriod - timePassed);
 			}
 		}
 
@@ -385,12 +385,12 @@ public class ClansPopupChat : Popup
 		DateTime now = result.DateTimeUtc("now", DateTime.UtcNow);
 		// Flags missing from a response keep their previous value, since partial responses do not
 		// carry them.
-		_canAskResoruces = result.ContainsKey("canAskResources") ? result.Bool("canAskResources") : _canAskResoruces;
+		_canAskResources = result.ContainsKey("canAskResources") ? result.Bool("canAskResources") : _canAskResources;
 		_canConnectRaidbossBattle = result.ContainsKey("canConnectRaidbossBattle") ? result.Bool("canConnectRaidbossBattle") : _canConnectRaidbossBattle;
 		_canStartRaidbossBattle = result.ContainsKey("canStartRaidbossBattle") ? result.Bool("canStartRaidbossBattle") : _canStartRaidbossBattle;
 
 
-		if (!_canAskResoruces)
+		if (!_canAskResources)
 		{
 			resourcesButtonIconClock.opacity = 1f;
 			resourcesButtonIconRes.opacity = 0f;
@@ -711,12 +711,12 @@ public class ClansPopupChat : Popup
             creatureMessage.OnComplete = OnResourcesMessageComplete;
             creatureMessage.gameObject.SetActive(isVisible);
 			
-            Transform resourcesMessageTransform = creatureMessage.transform;
-            resourcesMessageTransform.SetParent(messagesContainer, false);
+            Transform creatureMessageTransform = creatureMessage.transform;
+            creatureMessageTransform.SetParent(messagesContainer, false);
 			
             int safeIndex = ~index;
             _messages.Insert(safeIndex, creatureMessage);
-            resourcesMessageTransform.SetSiblingIndex(safeIndex);
+            creatureMessageTransform.SetSiblingIndex(safeIndex);
 			
             ReadMessage(messageId);
         }
@@ -834,7 +834,7 @@ public class ClansPopupChat : Popup
 		};
 	}
 
-	private void OnResoucesTap(PPButtonBase obj)
+	private void OnResourcesTap(PPButtonBase obj)
 	{
 		ClansAskResourcesPopup resourcesPopup = (ClansAskResourcesPopup)Spawn(askResourcesPopupPrototype);
 		// The request popup receives the newest id seen, as its fromMessageId.
