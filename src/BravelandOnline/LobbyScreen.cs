@@ -84,7 +84,7 @@ namespace BravelandOnline
 
 		private IEnumerator Start()
 		{
-            GlobalSingleton<PPSoundManager>.current.PlayMusic(Tables.CityMusic[UnityEngine.Random.Range(0, Tables.CityMusic.Length)]);     
+            PPSoundManager.current.PlayMusic(Tables.CityMusic[UnityEngine.Random.Range(0, Tables.CityMusic.Length)]);     
 			// Copied into a local and cleared at once, so a later reload of the lobby does not
 			// show the same error again.
 			string error = LobbyScreen.error;

@@ -29,8 +29,8 @@ namespace BravelandOnline
 
 		private IEnumerator Start()
 		{
-            GlobalSingleton<PPSoundManager>.current.PlayMusic(Tables.CityMusic[UnityEngine.Random.Range(0, Tables.CityMusic.Length)]);
-            GlobalSingleton<PlatformExtrasManager>.current.LogSuccessfulTutorial("start_tutorial");
+            PPSoundManager.current.PlayMusic(Tables.CityMusic[UnityEngine.Random.Range(0, Tables.CityMusic.Length)]);
+            PlatformExtrasManager.current.LogSuccessfulTutorial("start_tutorial");
 			Loader loader = Loader.FinishLoading();
 			ConfigureBackground(GetComponent<Camera>().orthographicSize);
 			while (!Player.current.isLoaded)
@@ -88,7 +88,7 @@ namespace BravelandOnline
 				{
 					// A failed login is logged out without removing anything, then the error is
 					// shown and the lobby is reloaded once it closes.
-					var e = GlobalSingleton<BravelandOnline.Core.Player>.current.Logout(RemoveMode.None);
+					var e = player.Logout(RemoveMode.None);
                     while (e.MoveNext())
                         yield return null;
 
@@ -102,7 +102,7 @@ namespace BravelandOnline
 				// is saved below.
 				player.cache.remoteToken = request.result.String("token");
 			}
-			GlobalSingleton<PlatformExtrasManager>.current.TrackNewGame();
+			PlatformExtrasManager.current.TrackNewGame();
             RegisterProvider provider = RegisterProvider.GetRegisterProvider(s_idProvider);
             RegisterProviderOperation result = provider.NewGame(this);
             // The provider id is reset right after use, so a later new game defaults to 0 unless
