@@ -67,9 +67,9 @@ namespace BravelandOnline
 		/// Only records the request in statics and reloads the lobby. Start consumes and clears
 		/// them, so the logout runs in the fresh scene. An empty errorCode is stored as null.
 		/// </summary>
-		public static void Logout(RemoveMode full, string errorCode)
+		public static void Logout(RemoveMode mode, string errorCode)
 		{
-			s_logout = full;
+			s_logout = mode;
 			error = errorCode.IfEmpty(null);
 			Loader.LoadLevel("lobby");
 		}
@@ -124,14 +124,14 @@ namespace BravelandOnline
             if (string.IsNullOrEmpty(Player.current.cache.remoteToken) && (Player.current.cache.registerType == 0))
             {
                 panel1.SetActive(true);
-                int indent = RegisterProvider.GetCountAvailableProvider();
+                int count = RegisterProvider.GetCountAvailableProvider();
                 // Centres the row of icons on x = 0. With 3 providers: -(15*2) - (1*10) = -40,
-                // then -40, 0, 40 with the 40 step below. The integer division (indent-1)/2 makes
+                // then -40, 0, 40 with the 40 step below. The integer division (count-1)/2 makes
                 // the offset exact only for odd counts.
-                var pos = new Vector2((-(SizeIcon / 2) * (indent - 1)) - (((indent-1) / 2) * Indent), 0);
+                var pos = new Vector2((-(SizeIcon / 2) * (count - 1)) - (((count-1) / 2) * Indent), 0);
 
     
-                for (int i = 0; i < indent; i++)
+                for (int i = 0; i < count; i++)
                 {
                     PPSprite icon = Instantiate(iconPrototype);
                     int id = RegisterProvider.GetIdAvailableProvider(i);
