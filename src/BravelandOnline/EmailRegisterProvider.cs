@@ -58,15 +58,15 @@ namespace BravelandOnline
             return desKey;
         }
 
-        private static string GetEncryptorPassword(string SALT, string DeviceId, string password)
+        private static string EncryptPassword(string SALT, string DeviceId, string password)
         {
-            using (var tdes = new DESCryptoServiceProvider())
+            using (var des = new DESCryptoServiceProvider())
             {
-                tdes.Key = GetKey(SALT, DeviceId);
-                tdes.IV = IV;
-                tdes.Mode = System.Security.Cryptography.CipherMode.CBC;
-                tdes.Padding = System.Security.Cryptography.PaddingMode.PKCS7;
-                using (ICryptoTransform cTransform = tdes.CreateEncryptor())
+                des.Key = GetKey(SALT, DeviceId);
+                des.IV = IV;
+                des.Mode = System.Security.Cryptography.CipherMode.CBC;
+                des.Padding = System.Security.Cryptography.PaddingMode.PKCS7;
+                using (ICryptoTransform cTransform = des.CreateEncryptor())
                 {
                     byte[] password_bytes = Utilities.UTF8Encoding.GetBytes(password);
                     byte[] resultArray = cTransform.TransformFinalBlock(password_bytes, 0, password_bytes.Length);
@@ -76,18 +76,18 @@ namespace BravelandOnline
             }
         }
 
-        private static string GetDecryptorPassword(string SALT, string DeviceId, string password)
+        private static string DecryptPassword(string SALT, string DeviceId, string password)
         {
             try
             {
-                using (var tdes = new DESCryptoServiceProvider())
+                using (var des = new DESCryptoServiceProvider())
                 {
-                    tdes.Key = GetKey(SALT, DeviceId);
-                    tdes.IV = IV;
-                    tdes.Mode = System.Security.Cryptography.CipherMode.CBC;
-                    tdes.Padding = System.Security.Cryptography.PaddingMode.PKCS7;
+                    des.Key = GetKey(SALT, DeviceId);
+                    des.IV = IV;
+                    des.Mode = System.Security.Cryptography.CipherMode.CBC;
+                    des.Padding = System.Security.Cryptography.PaddingMode.PKCS7;
                     byte[] cipher_bytes = System.Convert.FromBase64String(password);
-                    using (ICryptoTransform cTransform = tdes.CreateDecryptor())
+                    using (ICryptoTransform cTransform = des.CreateDecryptor())
                     {
                         byte[] resultArray = cTransform.TransformFinalBlock(cipher_bytes, 0, cipher_bytes.Length);
 
@@ -108,7 +108,7 @@ namespace BravelandOnline
                 string SALT = RandomString();
                 PlatformExtrasManager.current.SaveSalt(SALT);
                 string DeviceId = PlatformExtrasManager.current.GetDeviceId();
-                string encrypted = GetEncryptorPassword(SALT, DeviceId, password);
+                string encrypted = EncryptPassword(SALT, DeviceId, password);
                 Player.current.cache.encryptedPassword = encrypted;
             }
             catch{}
@@ -306,7 +306,7 @@ namespace BravelandOnline
                     string SALT = PlatformExtrasManager.current.GetSalt();
                     string DeviceId = PlatformExtrasManager.current.GetDeviceId();
                     string encrypted = Player.current.cache.encryptedPassword;
-                    password = EmailRegisterProvider.GetDecryptorPassword(SALT, DeviceId, encrypted);
+                    password = EmailRegisterProvider.DecryptPassword(SALT, DeviceId, encrypted);
                 }
                 catch
                 {
