@@ -195,7 +195,7 @@ namespace BravelandOnline
 
                     IsCompleted = true;
                     IsSuccessful = false;
-                    LobbyScreen.ShowError(op.Result == PlayerLoginResult.UpdateRequired ? "update_required" : "cant_login");
+                    LobbyScreen.ShowError(op.Result == PlayerLoginResult.UpdateRequired ? LobbyScreen.ErrorUpdateRequired : LobbyScreen.ErrorCantLogin);
                     yield break;
                 }
 
@@ -248,9 +248,7 @@ namespace BravelandOnline
 
         public override RegisterProviderOperation ContinueGame(MonoBehaviour mono)
         {
-            RegisterProviderOperation op = BeforeContinueGame(mono);
-
-            return op;
+            return BeforeContinueGame(mono);
         }
 
         private class ContinueOperation : RegisterProviderOperation
@@ -271,7 +269,7 @@ namespace BravelandOnline
 
                     IsCompleted = true;
                     IsSuccessful = false;
-                    LobbyScreen.ShowError(op.Result == PlayerLoginResult.UpdateRequired ? "update_required" : "cant_login");
+                    LobbyScreen.ShowError(op.Result == PlayerLoginResult.UpdateRequired ? LobbyScreen.ErrorUpdateRequired : LobbyScreen.ErrorCantLogin);
                     yield break;
                 }
 
@@ -331,7 +329,7 @@ namespace BravelandOnline
                         IsSuccessful = false;
                         if(r.error.code == "prev_session")
                         {
-                            LobbyScreen.error = "prev_session";
+                            LobbyScreen.error = LobbyScreen.ErrorPreviousSession;
                         }
                         else
                         {
@@ -351,7 +349,7 @@ namespace BravelandOnline
 
                         IsCompleted = true;
                         IsSuccessful = false;
-                        LobbyScreen.error = opl.Result == PlayerLoginResult.UpdateRequired ? "update_required" : "cant_login";
+                        LobbyScreen.error = opl.Result == PlayerLoginResult.UpdateRequired ? LobbyScreen.ErrorUpdateRequired : LobbyScreen.ErrorCantLogin;
                         yield break;
                     }
 
